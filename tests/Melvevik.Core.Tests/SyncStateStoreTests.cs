@@ -142,6 +142,7 @@ public sealed class SyncStateStoreTests : IDisposable
     {
         string statePath = _store.StatePath;
         _store.Dispose();
+        Directory.CreateDirectory(Path.GetDirectoryName(statePath)!);
         File.WriteAllText(statePath, $$"""
             {"SyncRoot": "{{_root}}", "KnownFiles": {"d/old.txt": {{Now}}, "d/new.txt": {{Now + 1}}}, "Tombstones": {"d": {{Now}} } }
             """);
