@@ -6,6 +6,7 @@ string Arg(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 
     ? args[i + 1]
     : throw new ArgumentException($"missing {name}; usage: --urls <url> --token <token> --root <folder>");
 
-var (app, address) = await RelayServer.RelayHost.StartAsync(Arg("--urls"), Arg("--root"), Arg("--token"));
-Console.WriteLine($"Relay stand-in serving {address}/files from {Path.GetFullPath(Arg("--root"))}");
+string root = Path.GetFullPath(Arg("--root"));
+var (app, address) = await RelayServer.RelayHost.StartAsync(Arg("--urls"), root, Arg("--token"));
+Console.WriteLine($"Relay stand-in serving {address}/files from {root}");
 await app.WaitForShutdownAsync();

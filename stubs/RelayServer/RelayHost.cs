@@ -91,9 +91,10 @@ public static class RelayHost
 
         if (query["fast"] == "1" && request.Headers["X-Melvevik-Fast-Upload"] == "1")
         {
-            var body = new MemoryStream();
-            await request.Body.CopyToAsync(body);
-            if (body.Length != version.Size || HashHex(body.ToArray()) != version.Hash)
+            var buffer = new MemoryStream();
+            await request.Body.CopyToAsync(buffer);
+            byte[] body = buffer.ToArray();
+            if (body.Length != version.Size || HashHex(body) != version.Hash)
             {
                 response.StatusCode = StatusCodes.Status422UnprocessableEntity;
                 return;
@@ -102,7 +103,7 @@ public static class RelayHost
             if (!skip)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(dataPath)!);
-                await File.WriteAllBytesAsync(dataPath, body.ToArray());
+                await File.WriteAllBytesAsync(dataPath, body);
                 await SaveInfoAsync(infoPath, version);
             }
             response.Headers["X-Melvevik-Upload-Offset"] = version.Size.ToString();

@@ -44,12 +44,12 @@ public sealed class SlowLinkHttpTransportTests : IAsyncLifetime
     private static byte[] TextBytes(int size)
         => Encoding.ASCII.GetBytes(string.Concat(Enumerable.Range(0, size / 10 + 1).Select(i => $"{i,9}\n")))[..size];
 
-    private async Task<(string Path, string Hash)> UploadAsync(string rel, byte[] bytes, bool fastPut = false)
+    private async Task<string> UploadAsync(string rel, byte[] bytes, bool fastPut = false)
     {
         string path = WriteFile(rel, bytes);
         string hash = await _transport.ComputeSha256HexAsync(path, default);
         Assert.True(await _transport.UploadAsync(rel, path, MtimeNs, bytes.Length, hash, fastPut, default));
-        return (path, hash);
+        return hash;
     }
 
     private byte[] Stored(string rel) => File.ReadAllBytes(Path.Combine(_dir, "relay", "data", rel));
@@ -88,7 +88,7 @@ public sealed class SlowLinkHttpTransportTests : IAsyncLifetime
     public async Task Download_WholeAndResumedFromPartFile()
     {
         var bytes = TextBytes(1_300_000);
-        var (_, hash) = await UploadAsync("big.txt", bytes);
+        string hash = await UploadAsync("big.txt", bytes);
 
         string target = Path.Combine(_dir, "dst", "big.txt");
         var result = await _transport.DownloadAsync("big.txt", target, MtimeNs, bytes.Length, hash, default);
