@@ -284,7 +284,7 @@ internal sealed class SlowLinkHttpTransport : IDisposable
         long lastProgressBase = offset;
         bool usedCompression = false;
 
-        string? hash = expectedHash;
+        string? hash = string.IsNullOrWhiteSpace(expectedHash) ? meta.Hash : expectedHash;
         while (offset < totalSize)
         {
             token.ThrowIfCancellationRequested();

@@ -407,7 +407,7 @@ internal sealed class SyncStateStore : IDisposable
             doc.Version = 2;
             return doc;
         }
-        catch
+        catch (Exception ex) when (ex is not IOException)
         {
             return NewState(syncRoot);
         }

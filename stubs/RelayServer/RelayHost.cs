@@ -65,7 +65,7 @@ public static class RelayHost
             }
             response.Headers["X-Mtime-Ns"] = stored.MtimeNs.ToString();
             response.Headers["X-Total-Size"] = stored.Size.ToString();
-            response.Headers["X-SHA256"] = stored.Hash;
+            if (offset == 0) response.Headers["X-SHA256"] = stored.Hash;
             response.Headers["X-Uncompressed-Length"] = bytes.Length.ToString();
             if (query["compress"] == "1")
             {

@@ -114,11 +114,19 @@ public sealed class SlowLinkHttpTransportTests : IAsyncLifetime
     {
         var bytes = new byte[100_000];
         new Random(1).NextBytes(bytes);
-        await UploadAsync("blob.bin", bytes);
+        string hash = await UploadAsync("blob.bin", bytes);
         string target = Path.Combine(_dir, "dst", "blob.bin");
 
         await Assert.ThrowsAsync<IOException>(() =>
             _transport.DownloadAsync("blob.bin", target, MtimeNs, bytes.Length, new string('0', 64), default));
+        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(target)!));
+
+        // A resumed run with no caller hash verifies against the hash saved by the first run.
+        File.WriteAllBytes(target + ".melvevik-part", new byte[50_000]);
+        File.WriteAllText(target + ".melvevik-part.meta",
+            $$"""{"Path":"blob.bin","MtimeNs":{{MtimeNs}},"Size":{{bytes.Length}},"Hash":"{{hash}}"}""");
+        await Assert.ThrowsAsync<IOException>(() =>
+            _transport.DownloadAsync("blob.bin", target, MtimeNs, bytes.Length, "", default));
         Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(target)!));
 
         var changed = await Assert.ThrowsAsync<IOException>(() =>
