@@ -52,6 +52,14 @@ public sealed class SlowLinkHttpTransportTests : IAsyncLifetime
         return hash;
     }
 
+    // A partial download as an earlier run leaves it: the bytes so far and the sidecar.
+    private static void WritePartial(string rel, string target, byte[] partial, long size, string hash)
+    {
+        File.WriteAllBytes(target + ".melvevik-part", partial);
+        File.WriteAllText(target + ".melvevik-part.meta",
+            $$"""{"Path":"{{rel}}","MtimeNs":{{MtimeNs}},"Size":{{size}},"Hash":"{{hash}}"}""");
+    }
+
     private byte[] Stored(string rel) => File.ReadAllBytes(Path.Combine(_dir, "relay", "data", rel));
 
     [Fact]
@@ -100,9 +108,7 @@ public sealed class SlowLinkHttpTransportTests : IAsyncLifetime
 
         string resumed = Path.Combine(_dir, "dst2", "big.txt");
         Directory.CreateDirectory(Path.GetDirectoryName(resumed)!);
-        File.WriteAllBytes(resumed + ".melvevik-part", bytes[..(512 * 1024)]);
-        File.WriteAllText(resumed + ".melvevik-part.meta",
-            $$"""{"Path":"big.txt","MtimeNs":{{MtimeNs}},"Size":{{bytes.Length}},"Hash":"{{hash}}"}""");
+        WritePartial("big.txt", resumed, bytes[..(512 * 1024)], bytes.Length, hash);
         await _transport.DownloadAsync("big.txt", resumed, MtimeNs, bytes.Length, hash, default);
         Assert.Contains(_log, line => line.StartsWith("Resuming download big.txt at 512.0 KB"));
         Assert.Equal(bytes, File.ReadAllBytes(resumed));
@@ -122,9 +128,7 @@ public sealed class SlowLinkHttpTransportTests : IAsyncLifetime
         Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(target)!));
 
         // A resumed run with no caller hash verifies against the hash saved by the first run.
-        File.WriteAllBytes(target + ".melvevik-part", new byte[50_000]);
-        File.WriteAllText(target + ".melvevik-part.meta",
-            $$"""{"Path":"blob.bin","MtimeNs":{{MtimeNs}},"Size":{{bytes.Length}},"Hash":"{{hash}}"}""");
+        WritePartial("blob.bin", target, new byte[50_000], bytes.Length, hash);
         await Assert.ThrowsAsync<IOException>(() =>
             _transport.DownloadAsync("blob.bin", target, MtimeNs, bytes.Length, "", default));
         Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(target)!));
