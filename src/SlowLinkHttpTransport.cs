@@ -169,7 +169,7 @@ internal sealed class SlowLinkHttpTransport : IDisposable
                 // The offset is copied into a local so the request factory, which may run again on
                 // retry, sends the offset this chunk was read from.
                 long chunkOffset = serverOffset;
-                using (var response2 = await SendWithQuickRetryAsync(
+                using (var response = await SendWithQuickRetryAsync(
                     () =>
                     {
                         var request = CreateRequest(HttpMethod.Put, uri);
@@ -195,21 +195,21 @@ internal sealed class SlowLinkHttpTransport : IDisposable
                     // The loop moves the file position to that offset and retries without counting
                     // the chunk as sent. A 409 without a usable offset falls through and throws as
                     // an HTTP error.
-                    if (response2.StatusCode == System.Net.HttpStatusCode.Conflict &&
-                        TryReadLongHeader(response2, "X-Melvevik-Upload-Offset", out long acceptedOffset) &&
+                    if (response.StatusCode == System.Net.HttpStatusCode.Conflict &&
+                        TryReadLongHeader(response, "X-Melvevik-Upload-Offset", out long acceptedOffset) &&
                         acceptedOffset >= 0 && acceptedOffset <= totalSize)
                     {
                         serverOffset = acceptedOffset;
                         stream.Position = serverOffset;
                         continue;
                     }
-                    if (!response2.IsSuccessStatusCode)
-                        throw await BuildHttpExceptionAsync("upload chunk", response2, token);
+                    if (!response.IsSuccessStatusCode)
+                        throw await BuildHttpExceptionAsync("upload chunk", response, token);
 
                     // The server's reported offset is authoritative. Only when the header is
                     // absent does the offset advance by the bytes just read. The file is
                     // repositioned because the server may have accepted less than the whole chunk.
-                    serverOffset = ReadLongHeader(response2, "X-Melvevik-Upload-Offset", serverOffset + read);
+                    serverOffset = ReadLongHeader(response, "X-Melvevik-Upload-Offset", serverOffset + read);
                     stream.Position = serverOffset;
                     // Progress is logged at most every 3 s, plus once on completion.
                     if (stopwatch.Elapsed - lastProgress >= ProgressInterval || serverOffset == totalSize)
