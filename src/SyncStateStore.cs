@@ -105,12 +105,12 @@ internal sealed class SyncStateStore : IDisposable
                 {
                     // The snapshot had this file but the live record no longer does, so something
                     // removed it during the scan; leave it alone.
-                    if (!_state.KnownFiles.TryGetValue(rel, out var snapshotStateMtime))
+                    if (!_state.KnownFiles.TryGetValue(rel, out var recordedMtime))
                         continue;
                     // The live record moved on from the snapshot and the disk stamp does not match
                     // it either, so the change belongs to the next pass.
-                    if (snapshotStateMtime != manifestMtime &&
-                        !TimeUtil.DiskMtimeMatchesRecorded(stamp.MtimeNs, snapshotStateMtime))
+                    if (recordedMtime != manifestMtime &&
+                        !TimeUtil.DiskMtimeMatchesRecorded(stamp.MtimeNs, recordedMtime))
                     {
                         continue;
                     }
